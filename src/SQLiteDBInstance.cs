@@ -426,7 +426,7 @@ namespace SybeVan.ImageManager.Data
         private void PatchAwsSentTable_Version_0(DbConnection sqliteConn, DbTransaction tran, string tableName, string filesTableName)
         {
             const string cmdText =
-                @"UPDATE {0} SET ParentGuid = f.ParentGuid, ImageType = f.ImageType FROM {0} s INNER JOIN {1} f ON s.Name = f.Name";
+                @"UPDATE {0} SET ParentGuid = f.ParentGuid, ImageType = f.ImageType FROM {1} f WHERE {0}.Name = f.Name";
 
             var safeCmdText = string.Format(cmdText, tableName, filesTableName);
 

@@ -5,8 +5,6 @@ using System.Data.Common;
 using System.Linq;
 using System.Threading;
 using SybeVan.ImageManager.Common;
-using SybeVan.ImageManager.Common.Data;
-using SybeVan.ImageManager.Data.Osql;
 using SybeVan.ImageManager.Data.Statements;
 
 namespace SybeVan.ImageManager.Data.Common {

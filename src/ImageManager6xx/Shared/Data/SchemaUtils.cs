@@ -12,7 +12,7 @@ using SybeVan.ImageManager.Common.Win32;
 
 namespace SybeVan.ImageManager.Data.Common
 {
-    internal class SchemaUtils
+    internal static class SchemaUtils
     {
         private const string watchesKey = @"System\CurrentControlSet\Services\SybeVan ImageManager\Parameters\Watches";
         private static readonly Regex regexIndexedTable = new Regex(@"^(?:sst2|[a-zA-Z]+)(\d+)[a-zA-Z]+$", RegexOptions.IgnoreCase | RegexOptions.Compiled);
@@ -265,7 +265,7 @@ namespace SybeVan.ImageManager.Data.Common
             return -1;
         }
 
-        public static void SetParams(IList<DbParameter> param, IDataRecord val)
+        public static void SetParams(this IList<DbParameter> param, IDataRecord val)
         {
             for (int i = 0; i < param.Count; ++i)
             {

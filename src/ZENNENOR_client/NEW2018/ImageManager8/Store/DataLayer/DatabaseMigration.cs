@@ -66,7 +66,7 @@ namespace SybeVan.ImageManager.Data.Common
 
             using (var sqliteConn = sqliteInstance.Connection())
             {
-                var tableNames = SchemaUtils.GetSourceTables(oledbInstance);
+                var tableNames = SchemaUtils.GetSourceTables(oledbInstance, false);
 
                 if (!tableNames.HasWatchPaths)
                 {
@@ -206,7 +206,7 @@ namespace SybeVan.ImageManager.Data.Common
 
                     if (!tableCreated) //Create the destination table only if there are records do migrate
                     {
-                        dstDb.CreateTable(dstTableName, null, dstConn, dstDb.GetString(defStatement), transaction: dstTran);
+                        dstDb.CreateTable(dstTableName, null, dstConn, dstDb.GetString(defStatement), t: dstTran);
                         tableCreated = true;
                     }
 
@@ -363,8 +363,8 @@ namespace SybeVan.ImageManager.Data.Common
 
             using (var conn = oledbInstance.Connection())
             {
-                eTagColumnExists = oledbInstance.CheckTableColumnExist(tableName, conn: conn, columnName: "ETag");
-                hashColumnExists = oledbInstance.CheckTableColumnExist(tableName, conn: conn, columnName: "Hash");
+                eTagColumnExists = oledbInstance.CheckTableColumnExist(tableName, null, conn, "ETag");
+                hashColumnExists = oledbInstance.CheckTableColumnExist(tableName, null, conn, "Hash");
             }
 
             if (eTagColumnExists) { return 0; } //skip new images

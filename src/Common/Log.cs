@@ -1,0 +1,9 @@
+namespace SybeVan.ImageManager.Common
+{
+    public class Log
+    {
+        public class DuplicateContext
+        {
+        }
+    }
+}

@@ -1,0 +1,9 @@
+namespace SybeVan.ImageManager.Common
+{
+    public enum LoggingLevel
+    {
+        Off,
+        Normal,
+        Detailed
+    }
+}

@@ -1,0 +1,8 @@
+namespace SybeVan.ImageManager.Common.Win32
+{
+    public enum HeadStartOperation
+    {
+        AlienRestore,
+        BareMetal
+    }
+}
