@@ -60,7 +60,7 @@ namespace BackEnd.Tests
                 Assert.Equal(new[] { "TargetPaths", "WatchPaths", "t2Parts", "t2Queue", "t2Remote", "t2Sent", "w1Files", "w1Sets", "w1Verify" },
                     db.GetUserTables(conn).OrderBy(n => n, StringComparer.Ordinal));
             Assert.Equal(new[] { "Path", "Id" }, Columns(db, "WatchPaths"));
-            Assert.Equal(Columns(db, "w1Files"), db.GetString(Strings.wFilesDef_0).Split(',').Select(c => c.Trim().Split(' ')[0]).TakeWhile(c => !c.StartsWith("UNIQUE")));
+            Assert.Equal(ColumnsOf(db.GetString(Strings.wFilesDef_0)), Columns(db, "w1Files"));
             Assert.Equal(new object[] { "c:\\data", 1L }, Rows(db, "SELECT Path, Id FROM WatchPaths").Single());
             Assert.Equal(new[] { "a.spi", "b.spi" }, Rows(db, "SELECT Name FROM w1Files ORDER BY Id").Select(r => r[0]));
             Assert.Equal(new Guid(Guid1), Rows(db, "SELECT SetGuid FROM w1Sets").Single()[0]);

@@ -52,6 +52,10 @@ namespace BackEnd.Tests
         protected static List<string> Columns(DatabaseInstance db, string table) =>
             Rows(db, $"SELECT name FROM pragma_table_info('{table}')").Select(r => (string)r[0]).ToList();
 
+        // The column names of a table definition of GetString.
+        protected static IEnumerable<string> ColumnsOf(string tableDef) =>
+            tableDef.Split(',').Select(c => c.Trim().Split(' ')[0]).TakeWhile(c => !c.StartsWith("PRIMARY") && !c.StartsWith("UNIQUE"));
+
         public void Dispose()
         {
             Config.Dispose();

@@ -14,9 +14,6 @@ namespace BackEnd.Tests
     {
         static readonly string Parent1 = Guid.NewGuid().ToString(), Parent2 = Guid.NewGuid().ToString();
 
-        static IEnumerable<string> ColumnsOf(string tableDef) =>
-            tableDef.Split(',').Select(c => c.Trim().Split(' ')[0]).TakeWhile(c => !c.StartsWith("PRIMARY") && !c.StartsWith("UNIQUE"));
-
         SQLiteDBInstance VersionZeroStore()
         {
             var db = Open("store.db");
