@@ -18,7 +18,7 @@ namespace SybeVan.ImageManager.Data
         public static int ExecuteScalarInt(this DbCommand cmd, string commandText, int @default = 0)
         {
             var result = cmd.ExecuteScalarO(commandText) as System.IConvertible;
-            return result == null ? @default : result.ToInt32(CultureInfo.InvariantCulture);
+            return result == null || result is System.DBNull ? @default : result.ToInt32(CultureInfo.InvariantCulture);
         }
 
         public static bool ExecuteScalarBool(this DbCommand cmd, string commandText, bool @default = false)
@@ -30,7 +30,7 @@ namespace SybeVan.ImageManager.Data
         {
             var value = cmd.ExecuteScalarO(commandText);
             var retVal = value as string;
-            return retVal ?? (value as System.IConvertible).ToString(CultureInfo.InvariantCulture);
+            return retVal ?? (value as System.IConvertible)?.ToString(CultureInfo.InvariantCulture);
         }
     }
 }

@@ -100,6 +100,18 @@ namespace BackEnd.Tests
         }
 
         [Fact]
+        public void ATableThatFailsToMigrateStopsTheMigrationBeforeItsVersionIsSet()
+        {
+            var db = Open(Migrate(Sql("legacy.mdb", WatchPaths, TargetPaths,
+                "INSERT INTO WatchPaths VALUES ('c:\\data', 1)",
+                "CREATE TABLE w1Verify (Name TEXT, Type INT, VerifiedTime DateTime, Status INT)",
+                "INSERT INTO w1Verify VALUES ('a.spi', 1, '2026-01-03 10:00:00', 1)"), "store.db"));
+
+            Assert.Contains(LogLines, l => l.Contains("Migration of w1Verify failed."));
+            Assert.NotEqual(0, db.UserSchemaVersion);
+        }
+
+        [Fact]
         public void NothingIsMigratedWithoutWatchPaths()
         {
             var db = Open(Migrate(Sql("legacy.mdb", TargetPaths), "store.db"));

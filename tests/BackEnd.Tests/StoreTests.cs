@@ -158,15 +158,30 @@ namespace BackEnd.Tests
         }
 
         [Fact]
-        public void FailingExecuteIsRetriedAndLoggedThenReturnsZero()
+        public void FailingExecuteIsRetriedLoggedAndThrownButAChangeOfNoRowAnswersFalse()
         {
             var db = Open("store.db");
             db.RetryWait = 1;
             using (var cmd = db.Command("INSERT INTO missing VALUES (1)"))
-                Assert.Equal(0, db.Execute(cmd, null, "missing", "insert missing"));
+                Assert.Throws<System.Data.SQLite.SQLiteException>(() => db.Execute(cmd, null, "missing", "insert missing"));
 
             Assert.Equal(db.MaxRetryCount, LogLines.Count(l => l.Contains("retrying operation: insert missing - SQL logic error")));
             Assert.Equal("INSERT INTO missing VALUES (1)", LogLines.Last());
+            Sql("store.db", "CREATE TABLE t (x INT)");
+            using (var cmd = db.Command("UPDATE t SET x = 1"))
+                Assert.False(db.Execute(cmd, null, "t", "update", true));
+        }
+
+        [Fact]
+        public void ScalarsAnswerTheDefaultForNullAndNullForNoRow()
+        {
+            var db = Open("store.db");
+            using (var conn = db.Connection())
+            using (var cmd = conn.CreateCommand())
+            {
+                Assert.Equal(5, cmd.ExecuteScalarInt("SELECT max(type) FROM sqlite_master", 5));
+                Assert.Null(cmd.ExecuteScalarString("SELECT name FROM sqlite_master WHERE 0"));
+            }
         }
 
         [Fact]

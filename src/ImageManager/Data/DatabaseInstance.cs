@@ -365,7 +365,9 @@ namespace SybeVan.ImageManager.Data.Common {
                                 LogUt.LogExceptionFmt(threadObj, e, "retrying operation: {0}", operation);
                         } else {
                             DisplayCommand(threadObj, cmd, operation, e);
-                            break;
+                            if (e is ApplicationException) // no row changed: Execute(.., retry) answers false
+                                break;
+                            throw;
                         }
                     }
                 }

@@ -177,7 +177,7 @@ namespace SybeVan.ImageManager.Data.Common
             catch (Exception ex)
             {
                 LogUt.LogException(this, ex, string.Format("Migration of {0} failed.\n", tableName));
-                return 0;
+                throw;
             }
         }
 
