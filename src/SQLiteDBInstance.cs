@@ -193,16 +193,16 @@ namespace SybeVan.ImageManager.Data
             LogUt.WriteDetail(this, e.Message, true);
         }
 
-        public override bool CheckTableColumnExist(string tableName, ThreadObject thread, DbConnection conn, string name)
+        public override bool CheckTableColumnExist(string tableName, ThreadObject thread, DbConnection conn, string columnName)
         {
             const string cmdText = "SELECT COUNT(*) FROM pragma_table_info(@tableName) WHERE name=@name";
 
             using (var cmd = Command(cmdText, conn))
             {
                 AddStringParam(cmd, "@tableName", tableName);
-                AddStringParam(cmd, "@name", name);
-                var reader = ExecuteQuery(cmd, thread, tableName);
-                return Convert.ToBoolean(reader);
+                AddStringParam(cmd, "@name", columnName);
+                var count = ExecuteQuery(cmd, thread, tableName);
+                return Convert.ToBoolean(count);
             }
         }
 

@@ -20,13 +20,13 @@ namespace SybeVan.ImageManager.Data.Common {
         protected DbProviderFactory dbFactory;
         protected string connectionString;
 
-        protected DatabaseInstance(Provider t, ILog log, LoggingLevel level) : base(log, level) {
-            provider = t;
+        protected DatabaseInstance(Provider type, ILog log, LoggingLevel level) : base(log, level) {
+            provider = type;
             RetryWait = 1000;
             MaxRetryCount = 3;
         }
 
-        protected DatabaseInstance(Provider t) : this(t, null, default(LoggingLevel)) {
+        protected DatabaseInstance(Provider type) : this(type, null, default(LoggingLevel)) {
         }
 
         public Provider Type { get { return provider; } }
@@ -54,10 +54,10 @@ namespace SybeVan.ImageManager.Data.Common {
         }
 
         public virtual DbConnection Connection() {
-            var t = dbFactory.CreateConnection();
-            t.ConnectionString = connectionString;
-            if (t.State != ConnectionState.Open) t.Open();
-            return t;
+            var conn = dbFactory.CreateConnection();
+            conn.ConnectionString = connectionString;
+            if (conn.State != ConnectionState.Open) conn.Open();
+            return conn;
         }
 
         public DbCommand Command() {
@@ -65,23 +65,23 @@ namespace SybeVan.ImageManager.Data.Common {
         }
 
         public DbCommand Command(string cmdStr) {
-            var t = dbFactory.CreateCommand();
-            t.CommandText = cmdStr;
-            return t;
+            var cmd = dbFactory.CreateCommand();
+            cmd.CommandText = cmdStr;
+            return cmd;
         }
 
         public DbCommand Command(string cmdStr, DbConnection conn) {
-            var t = conn.CreateCommand();
-            t.CommandText = cmdStr;
-            return t;
+            var cmd = conn.CreateCommand();
+            cmd.CommandText = cmdStr;
+            return cmd;
         }
 
         public DbParameter NewColumn(string name, DbType type, string value) {
-            var t = dbFactory.CreateParameter();
-            t.ParameterName = name;
-            t.DbType = type;
-            t.SourceColumn = value;
-            return t;
+            var param = dbFactory.CreateParameter();
+            param.ParameterName = name;
+            param.DbType = type;
+            param.SourceColumn = value;
+            return param;
         }
 
         public void AddBooleanColumn(DbCommand cmd, string name, string value) {
@@ -93,9 +93,9 @@ namespace SybeVan.ImageManager.Data.Common {
         }
 
         public void AddDateColumn(DbCommand cmd, string name, string value) {
-            var t = NewDateParam(name);
-            t.SourceColumn = value;
-            cmd.Parameters.Add(t);
+            var param = NewDateParam(name);
+            param.SourceColumn = value;
+            cmd.Parameters.Add(param);
         }
 
         public void AddDoubleColumn(DbCommand cmd, string name, string value) {
@@ -115,11 +115,11 @@ namespace SybeVan.ImageManager.Data.Common {
         }
 
         public DbParameter NewParameter(string name, DbType type, object value) {
-            var t = dbFactory.CreateParameter();
-            t.ParameterName = name;
-            t.DbType = type;
-            t.Value = value;
-            return t;
+            var param = dbFactory.CreateParameter();
+            param.ParameterName = name;
+            param.DbType = type;
+            param.Value = value;
+            return param;
         }
 
         public void AddNullParam(DbCommand cmd, string name, DbType type) {
@@ -135,10 +135,10 @@ namespace SybeVan.ImageManager.Data.Common {
         }
 
         public DbParameter AddDateParam(DbCommand cmd, string name, DateTime? value) {
-            var t = NewDateParam(name);
-            t.Value = value;
-            cmd.Parameters.Add(t);
-            return t;
+            var param = NewDateParam(name);
+            param.Value = value;
+            cmd.Parameters.Add(param);
+            return param;
         }
 
         internal virtual void SetUserSchemaVersion(DbConnection conn, int version) {
@@ -149,21 +149,21 @@ namespace SybeVan.ImageManager.Data.Common {
             if (UserSchemaVersion >= CurrentUserSchemaVersion)
                 return;
 
-            var un = InitUpgradeTable();
-            if (un == null)
+            var upgrades = InitUpgradeTable();
+            if (upgrades == null)
                 throw new NotImplementedException("Upgrade schema is not implemented for the provider");
 
-            if (un.Length != CurrentUserSchemaVersion)
+            if (upgrades.Length != CurrentUserSchemaVersion)
                 throw new ArgumentException("Bad upgrade schema");
 
-            var ts = SchemaUtils.GetSourceTables(this, true);
-            ts.LoadRegistryInfo();
+            var tables = SchemaUtils.GetSourceTables(this, true);
+            tables.LoadRegistryInfo();
 
             while (UserSchemaVersion < CurrentUserSchemaVersion) {
                 LogUt.Write(this, true, "Upgrading DB schema from version {0}", UserSchemaVersion);
-                using (var t = conn.BeginTransaction()) {
-                    un[UserSchemaVersion](ts, conn, t);
-                    t.Commit();
+                using (var tran = conn.BeginTransaction()) {
+                    upgrades[UserSchemaVersion](tables, conn, tran);
+                    tran.Commit();
                 }
                 SetUserSchemaVersion(conn, UserSchemaVersion + 1);
                 LogUt.Write(this, true, "DB schema upgraded to version {0}", UserSchemaVersion);
@@ -175,9 +175,9 @@ namespace SybeVan.ImageManager.Data.Common {
         }
 
         public DbParameter AddDoubleParam(DbCommand cmd, string name, double value) {
-            var t = NewParameter(name, DbType.Double, value);
-            cmd.Parameters.Add(t);
-            return t;
+            var param = NewParameter(name, DbType.Double, value);
+            cmd.Parameters.Add(param);
+            return param;
         }
 
         public void AddInt16Param(DbCommand cmd, string name, Int16 value) {
@@ -189,15 +189,15 @@ namespace SybeVan.ImageManager.Data.Common {
         }
 
         public DbParameter AddStringParam(DbCommand cmd, string name, string value) {
-            var t = NewParameter(name, DbType.String, value);
-            cmd.Parameters.Add(t);
-            return t;
+            var param = NewParameter(name, DbType.String, value);
+            cmd.Parameters.Add(param);
+            return param;
         }
 
         public DbParameter AddBinaryParam(DbCommand cmd, string name, byte[] value) {
-            var t = NewParameter(name, DbType.Binary, value);
-            cmd.Parameters.Add(t);
-            return t;
+            var param = NewParameter(name, DbType.Binary, value);
+            cmd.Parameters.Add(param);
+            return param;
         }
 
         public DbDataAdapter DataAdapter() {
@@ -205,20 +205,20 @@ namespace SybeVan.ImageManager.Data.Common {
         }
 
         public DataSet Read(ThreadObject threadObj, DbDataAdapter da, string table) {
-            var t = new DataSet();
+            var ds = new DataSet();
             using (MaybeLock(threadObj))
-                da.Fill(t);
-            return t;
+                da.Fill(ds);
+            return ds;
         }
 
         public void Update(ThreadObject threadObj, DbDataAdapter da, DataSet ds, string table, DbConnection transactConn) {
             using (MaybeLock(threadObj))
-            using (var t = BeginTransaction(transactConn)) {
-                da.SelectCommand.Transaction = t;
-                da.InsertCommand.Transaction = t;
-                da.UpdateCommand.Transaction = t;
+            using (var tran = BeginTransaction(transactConn)) {
+                da.SelectCommand.Transaction = tran;
+                da.InsertCommand.Transaction = tran;
+                da.UpdateCommand.Transaction = tran;
                 da.Update(ds);
-                t.Commit();
+                tran.Commit();
             }
         }
 
@@ -237,12 +237,12 @@ namespace SybeVan.ImageManager.Data.Common {
             if (thread != null && thread.IsStopping) {
                 return true;
             }
-            var t = StopCallback;
-            return t != null && t();
+            var stopCallback = StopCallback;
+            return stopCallback != null && stopCallback();
         }
 
         public object ExecuteQuery(DbCommand cmd, ThreadObject threadObj, string table) {
-            object t = null;
+            object result = null;
             try {
                 if (! ShouldStop(threadObj)) {
                     ModifyPlaceHolder(cmd);
@@ -256,7 +256,7 @@ namespace SybeVan.ImageManager.Data.Common {
                             try {
                                 if (cmd.Connection.State != ConnectionState.Open)
                                     cmd.Connection.Open();
-                                t = cmd.ExecuteScalar();
+                                result = cmd.ExecuteScalar();
                             } finally {
                                 if (conn != null)
                                     cmd.Connection = null;
@@ -270,7 +270,7 @@ namespace SybeVan.ImageManager.Data.Common {
                     throw new ApplicationException("ExecuteQuery failed", e);
                 throw;
             }
-            return t;
+            return result;
         }
 
         public IDataReader ExecuteReader(DbCommand cmd, ThreadObject thread, string table) {
@@ -332,7 +332,7 @@ namespace SybeVan.ImageManager.Data.Common {
 
         private int ExecuteCommand(DbCommand cmd, ThreadObject threadObj, string table, string operation, bool retry,
                             DbTransaction transaction = null) {
-            var t = 0;
+            var count = 0;
             var retries = 0;
             while (! ShouldStop(threadObj)) {
                 using (MaybeLock(threadObj)) {
@@ -348,16 +348,16 @@ namespace SybeVan.ImageManager.Data.Common {
                                 if (cmd.Connection.State != ConnectionState.Open)
                                     cmd.Connection.Open();
                                 cmd.Transaction = transaction ?? cmd.Transaction;
-                                t = cmd.ExecuteNonQuery();
+                                count = cmd.ExecuteNonQuery();
                             } finally {
                                 if (conn != null)
                                     cmd.Connection = null;
                             }
                         }
-                        if (t == 0 && retry) {
+                        if (count == 0 && retry) {
                             throw new ApplicationException("failed");
                         }
-                        return t;
+                        return count;
                     } catch (Exception e) {
                         if (Retry(e, ref retries)) {
                             LogUt.Write(this, true, "retrying operation: {0} - {1}", operation, e.Message);
@@ -373,14 +373,14 @@ namespace SybeVan.ImageManager.Data.Common {
                 }
                 Thread.Sleep(RetryWait);
             }
-            return t;
+            return count;
         }
 
         public virtual DbParameter NewDateParam(string name) {
-            var t = dbFactory.CreateParameter();
-            t.ParameterName = name;
-            t.DbType = DbType.Date;
-            return t;
+            var param = dbFactory.CreateParameter();
+            param.ParameterName = name;
+            param.DbType = DbType.Date;
+            return param;
         }
 
         public virtual void AddGuidColumn(DbCommand cmd, string name, string value) {
@@ -409,22 +409,22 @@ namespace SybeVan.ImageManager.Data.Common {
         public virtual void ModifyPlaceHolder(DbCommand cmd) {
         }
 
-        public bool TableExists(string tableName, ThreadObject thread, DbConnection conn, DbTransaction t = null) {
+        public bool TableExists(string tableName, ThreadObject thread, DbConnection conn, DbTransaction transaction = null) {
             var str = FormatString(Strings.checkForTable, tableName);
             using (var cmd = Command(str, conn)) {
-                if (t != null)
-                    cmd.Transaction = t;
+                if (transaction != null)
+                    cmd.Transaction = transaction;
                 var count = ExecuteQuery(cmd, thread, tableName);
                 return count != null && Convert.ToInt32(count) > 0;
             }
         }
 
-        public void ClearTable(string tableName, ThreadObject thread, DbConnection conn, DbTransaction t = null) {
+        public void ClearTable(string tableName, ThreadObject thread, DbConnection conn, DbTransaction transaction = null) {
             var str = FormatString(Strings.deleteFromTableWithoutCondition, tableName);
 
             using (var cmd = Command(str, conn)) {
-                if (t != null)
-                    cmd.Transaction = t;
+                if (transaction != null)
+                    cmd.Transaction = transaction;
                 var count = Execute(cmd, thread, tableName, "clear table");
                 if (thread != null)
                     thread.Log.Write(true, "{0} cleared ({1} modified rows)", tableName, count);
@@ -439,28 +439,28 @@ namespace SybeVan.ImageManager.Data.Common {
             }
         }
 
-        public void CreateTable(string tableName, ThreadObject thread, DbConnection conn, string tableDef, DbTransaction t = null) {
+        public void CreateTable(string tableName, ThreadObject thread, DbConnection conn, string tableDef, DbTransaction transaction = null) {
             using (var cmd = Command(string.Format("CREATE TABLE {0} ({1})", tableName, tableDef), conn)) {
-                if (t != null)
-                    cmd.Transaction = t;
+                if (transaction != null)
+                    cmd.Transaction = transaction;
                 var count = Execute(cmd, thread, tableName, "create table");
                 if (thread != null)
                     thread.Log.Write(true, "{0} created ({1} modified rows)", tableName, count);
             }
         }
 
-        public void CreateTable(string tableName, ThreadObject thread, DbConnection conn, string tableDef, bool clear, DbTransaction t = null) {
-            if (! TableExists(tableName, thread, conn, t))
-                CreateTable(tableName, thread, conn, tableDef, t);
+        public void CreateTable(string tableName, ThreadObject thread, DbConnection conn, string tableDef, bool clear, DbTransaction transaction = null) {
+            if (! TableExists(tableName, thread, conn, transaction))
+                CreateTable(tableName, thread, conn, tableDef, transaction);
             else {
                 if (clear)
-                    ClearTable(tableName, thread, conn, t);
+                    ClearTable(tableName, thread, conn, transaction);
             }
         }
 
-        public virtual bool CheckTableColumnExist(string tableName, ThreadObject thread, DbConnection conn, string name) {
+        public virtual bool CheckTableColumnExist(string tableName, ThreadObject thread, DbConnection conn, string columnName) {
             var table = conn.GetSchema("COLUMNS");
-            var rows = table.Select("TABLE_NAME='" + EscapeFilterValue(tableName) + "' AND COLUMN_NAME='" + EscapeFilterValue(name) + "'");
+            var rows = table.Select("TABLE_NAME='" + EscapeFilterValue(tableName) + "' AND COLUMN_NAME='" + EscapeFilterValue(columnName) + "'");
             return rows.Length > 0;
         }
 
@@ -491,9 +491,9 @@ namespace SybeVan.ImageManager.Data.Common {
 
     public static class ConnectionExtensions {
         public static void RunInTransaction(this DbConnection conn, Action<DbTransaction> action) {
-            using (var t = DatabaseInstance.BeginTransaction(conn)) {
-                action(t);
-                t.Commit();
+            using (var tran = DatabaseInstance.BeginTransaction(conn)) {
+                action(tran);
+                tran.Commit();
             }
         }
     }

@@ -206,7 +206,7 @@ namespace SybeVan.ImageManager.Data.Common
 
                     if (!tableCreated) //Create the destination table only if there are records do migrate
                     {
-                        dstDb.CreateTable(dstTableName, null, dstConn, dstDb.GetString(defStatement), t: dstTran);
+                        dstDb.CreateTable(dstTableName, null, dstConn, dstDb.GetString(defStatement), transaction: dstTran);
                         tableCreated = true;
                     }
 
