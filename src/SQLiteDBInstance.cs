@@ -31,7 +31,7 @@ namespace SybeVan.ImageManager.Data
             builder.DateTimeKind = DateTimeKind.Unspecified;
             builder.DateTimeFormatString = "yyyy-MM-dd HH:mm:ss.FFFFFFF";
             builder.Flags = SQLiteConnectionFlags.Default | // default connection options
-                            (SQLiteConnectionFlags) 9020393394290696L &
+                            SQLiteConnectionFlags.Default &
                             ~SQLiteConnectionFlags.NoLoadExtension;
             builder.DataSource = dataSource;
             builder.ToFullPath = false;
@@ -65,7 +65,7 @@ namespace SybeVan.ImageManager.Data
                         cmd.CommandText = "pragma journal_mode=WAL;";
                         cmd.ExecuteNonQuery();
 
-                        SetUserSchemaVersion(conn, 2);
+                        SetUserSchemaVersion(conn, CurrentUserSchemaVersion);
                     }
                     else
                     {
@@ -291,7 +291,7 @@ namespace SybeVan.ImageManager.Data
             var sqlEx = ex as SQLiteException;
 
             // don't use .Message property as the error codes may not be an exhastive list
-            return sqlEx != null && ((int) sqlEx.ResultCode & 0xff) == (int) SQLiteErrorCode.Busy;
+            return sqlEx != null && (sqlEx.ResultCode & SQLiteErrorCode.NonExtendedMask) == SQLiteErrorCode.Busy;
         }
 
         protected override object LockObject(ThreadObject threadObj)
