@@ -63,8 +63,8 @@ namespace SybeVan.ImageManager.Data.Common
 
             internal void LoadRegistryInfo()
             {
-                HashSet<string> watchPaths = null;
-                Dictionary<string, string> targetPaths = null;
+                HashSet<string> watchPaths;
+                Dictionary<string, string> targetPaths;
                 SchemaUtils.LoadRegistryInfo(out watchPaths, out targetPaths);
                 WatchPaths = watchPaths;
                 TargetPaths = targetPaths;
@@ -199,7 +199,7 @@ namespace SybeVan.ImageManager.Data.Common
                                                                 {
                                                                     try
                                                                     {
-                                                                        string vmdkPath = string.Empty;
+                                                                        string vmdkPath;
                                                                         if (headStartOperation == (int)HeadStartOperation.AlienRestore)
                                                                         {
                                                                             vmdkPath = target.GetValue("VirtualFile").ToString().ToLower();
@@ -288,7 +288,6 @@ namespace SybeVan.ImageManager.Data.Common
             query.Append(tableName);
             query.Append("(");
             int commaSeparatedCount = 0;
-            int c = 0;
             foreach (var p in @params.Where(p => p.IsDstParam))
             {
                 query.Append(p.Name, 1, p.Name.Length - 1);
@@ -297,7 +296,7 @@ namespace SybeVan.ImageManager.Data.Common
             }
             query.Remove(query.Length - 1, 1);
             query.Append(") VALUES (");
-            for (c = 0; c < commaSeparatedCount - 1; ++c)
+            for (int c = 0; c < commaSeparatedCount - 1; ++c)
             {
                 query.Append("?,");
             }
