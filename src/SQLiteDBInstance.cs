@@ -115,14 +115,14 @@ namespace SybeVan.ImageManager.Data
 
             public int FreePages { get; set; }
 
-            public int Size
+            public long Size
             {
-                get { return Pages*PageSize; }
+                get { return (long) Pages*PageSize; }
             }
 
-            public int UnusedSize
+            public long UnusedSize
             {
-                get { return FreePages*PageSize; }
+                get { return (long) FreePages*PageSize; }
             }
 
             public double FreeRatio

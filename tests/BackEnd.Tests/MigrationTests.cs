@@ -100,12 +100,13 @@ namespace BackEnd.Tests
         }
 
         [Fact]
-        public void ATableThatFailsToMigrateStopsTheMigrationBeforeItsVersionIsSet()
+        public void ATableThatFailsToMigrateStopsTheMigrationBeforeItsVersionIsSetAndFailsIt()
         {
-            var db = Open(Migrate(Sql("legacy.mdb", WatchPaths, TargetPaths,
+            Assert.Throws<IndexOutOfRangeException>(() => Migrate(Sql("legacy.mdb", WatchPaths, TargetPaths,
                 "INSERT INTO WatchPaths VALUES ('c:\\data', 1)",
                 "CREATE TABLE w1Verify (Name TEXT, Type INT, VerifiedTime DateTime, Status INT)",
                 "INSERT INTO w1Verify VALUES ('a.spi', 1, '2026-01-03 10:00:00', 1)"), "store.db"));
+            var db = Open("store.db");
 
             Assert.Contains(LogLines, l => l.Contains("Migration of w1Verify failed."));
             Assert.NotEqual(0, db.UserSchemaVersion);

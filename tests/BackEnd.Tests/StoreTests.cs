@@ -155,6 +155,9 @@ namespace BackEnd.Tests
                 Assert.Equal(0, after.FreePages);
                 Assert.Equal(before.Pages - before.FreePages, after.Pages);
             }
+            var big = new SQLiteDBInstance.DBSizes { PageSize = 4096, Pages = 600000, FreePages = 600000 };
+            Assert.Equal(2457600000L, big.Size);
+            Assert.Equal(big.Size, big.UnusedSize);
         }
 
         [Fact]

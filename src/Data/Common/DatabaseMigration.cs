@@ -48,6 +48,7 @@ namespace SybeVan.ImageManager.Data.Common
                 {
                     LogUt.LogException(this, ex);
                 }
+                throw;
             }
             finally
             {
